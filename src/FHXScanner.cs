@@ -476,6 +476,7 @@ namespace CyneNia.FhxToXml2005
                 case TokenType.OPERATOR:   return ("OPERATOR");
                 case TokenType.STRING:     return ("STRING");
                 case TokenType.COMMENT:    return ("COMMENT");
+                case TokenType.INDEX:      return ("INDEX");
                 case TokenType.STARTNODE:  return ("STARTNODE");
                 case TokenType.ENDNODE:    return ("ENDNODE");
                 case TokenType.MATRIX:     return ("MATRIX");
