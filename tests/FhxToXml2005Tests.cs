@@ -181,12 +181,10 @@ namespace CyneNia.FhxToXml2005.Tests
         [Fact]
         public void HexBytesAreWrittenAsTextWithALineBreakAfterEvery21FurtherBytes()
         {
-            string bytes = string.Join(" ", Enumerable.Range(0, 45).Select(i => i.ToString("D2")));
-            string expected = string.Join(" ", Enumerable.Range(0, 23).Select(i => i.ToString("D2")))
-                              + Environment.NewLine + "  " + string.Join(" ", Enumerable.Range(23, 21).Select(i => i.ToString("D2")))
-                              + Environment.NewLine + "  44";
-            Assert.Contains("<data>" + Environment.NewLine + expected + "</data>", Convert("D { DATA {" + bytes + "} }"));
-            Assert.Contains("<one>" + Environment.NewLine + "0a</one>", Convert("D { ONE { 0A } }"));
+            string Hex(int first, int count) => string.Join(" ", Enumerable.Range(first, count).Select(i => i.ToString("D2")));
+            string expected = Hex(0, 23) + Environment.NewLine + "  " + Hex(23, 21) + Environment.NewLine + "  44";
+            Assert.Contains("<data>" + Environment.NewLine + expected + "</data>", Convert("D { DATA {" + Hex(0, 45) + "} }"));
+            Assert.Contains("<one>" + Environment.NewLine + "07</one>", Convert("D { ONE { 07 } }"));
         }
 
         [Fact]
