@@ -286,9 +286,8 @@ namespace CyneNia.FhxToXml2005
 
             GetChar();
 
-            // There is no EOF check. An unterminated comment keeps receiving EOF_CHAR and never
-            // ends.
-            while (!(ch == '/' && lastChar == '*'))
+            // An unterminated comment ends at the end of input.
+            while (!(ch == '/' && lastChar == '*') && ch != EOF_CHAR)
             {
                 lastChar = ch;
                 token.Append(ch);
@@ -311,7 +310,7 @@ namespace CyneNia.FhxToXml2005
             GetChar();
 
             //  process the string
-            while (ch != '"') { 
+            while (ch != '"' && ch != EOF_CHAR) { 
                 stop = true;
                 
                 if (ch == '&') {
@@ -358,7 +357,7 @@ namespace CyneNia.FhxToXml2005
             // Handles every further escaped quote after the first. It repeats the body of the
             // first loop exactly.
             while (!stop) {
-                while (ch != '"') { 
+                while (ch != '"' && ch != EOF_CHAR) { 
                     
                     if (ch == '&') {
                        token.Append("&amp;");
@@ -407,19 +406,20 @@ namespace CyneNia.FhxToXml2005
             tokenTy = TokenType.STRING;
         }
         /// <summary>
-        /// Copies everything up to ']' verbatim, including whitespace and line feeds. There is no
-        /// EOF check, so a missing ']' never terminates.
+        /// Copies everything up to ']' verbatim, including whitespace and line feeds. A missing ']'
+        /// ends the token at the end of input.
         /// </summary>
         private void GetIndex()
         {
             token.Append (ch);
             GetChar();
-            while (CharCode(ch) != CharType.RIGHTSQBRACKET)
+            while (CharCode(ch) != CharType.RIGHTSQBRACKET && ch != EOF_CHAR)
             {
                 token.Append (ch);
                 GetChar();
             }
-            token.Append (ch);
+            if (ch != EOF_CHAR)
+                token.Append (ch);
             GetChar();
             tokenTy = TokenType.INDEX;
         }
@@ -431,12 +431,13 @@ namespace CyneNia.FhxToXml2005
         {
             token.Append (ch);
             GetChar();
-            while (CharCode(ch) != CharType.RIGHTBRACKET)
+            while (CharCode(ch) != CharType.RIGHTBRACKET && ch != EOF_CHAR)
             {
                 token.Append (ch);
                 GetChar();
             }
-            token.Append (ch);
+            if (ch != EOF_CHAR)
+                token.Append (ch);
             GetChar();
             tokenTy = TokenType.MATRIX;
         }

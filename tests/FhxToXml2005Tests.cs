@@ -116,6 +116,11 @@ namespace CyneNia.FhxToXml2005.Tests
             Assert.Equal(new[] { "IDENTIFIER ARR", "INDEX [2]", "OPERATOR =", "NUMBER -3", "IDENTIFIER M",
                                  "OPERATOR =", "MATRIX (1 2)", "EOFILE " },
                          Tokens("ARR[2] = -3 M=(1 2)"));
+            Assert.Equal(new[] { "STRING \"a&quot;b\"", "EOFILE " }, Tokens("\"a\"\"b"));
+            Assert.Equal(new[] { "STRING \"a\"", "EOFILE " }, Tokens("\"a"));
+            Assert.Equal(new[] { "EOFILE " }, Tokens("/* a"));
+            Assert.Equal(new[] { "INDEX [1", "EOFILE " }, Tokens("[1"));
+            Assert.Equal(new[] { "MATRIX (2", "EOFILE " }, Tokens("(2"));
         }
 
         [Fact]
