@@ -88,8 +88,8 @@ namespace CyneNia.FhxToXml2005
         }
         /// <summary>
         /// Expects the sequence name, '=', value. The second GetToken skips the '=' without
-        /// checking it. A STRING token already carries its own quotes; any other value is wrapped
-        /// in quotes as-is.
+        /// checking it. A STRING token already carries its own quotes and escaping; any other value
+        /// is escaped and wrapped in quotes.
         /// </summary>
         static String keyAttribute (FHXScanner scanner, int level)
         {
@@ -105,7 +105,7 @@ namespace CyneNia.FhxToXml2005
             }
             else
             {
-                attribute = String.Format (" {0}=\"{1}\"", keyName, scanner.TokenValueString());
+                attribute = String.Format (" {0}=\"{1}\"", keyName, System.Security.SecurityElement.Escape(scanner.TokenValueString()));
             }
             scanner.GetToken();
             return attribute;
@@ -180,7 +180,7 @@ namespace CyneNia.FhxToXml2005
                         sw.Write(">");
 
                         keyValue = scanner.TokenValueString();
-                        sw.Write(keyValue);
+                        sw.Write(System.Security.SecurityElement.Escape(keyValue));
                         sw.Write("</");
                         sw.Write(keyName);
                         sw.WriteLine(">");

@@ -77,6 +77,8 @@ namespace CyneNia.FhxToXml2005.Tests
             Assert.Equal("PID & LAG", (string)block.Attribute("name"));
             Assert.Equal("Proportional, \"integral\" and derivative", (string)block.Element("description"));
             Assert.Equal("1.5E+03", (string)block.Element("attribute").Element("value").Element("cv"));
+            Assert.Equal("(0 < GAIN & GAIN < 100)", (string)block.Element("attribute").Attribute("range"));
+            Assert.Equal("[0 < 100]", (string)block.Element("attribute").Element("value").Element("limits"));
             Assert.StartsWith("00 01 02", ((string)block.Element("data")).Trim());
         }
 
