@@ -94,8 +94,8 @@ namespace CyneNia.FhxToXml2005
             sourceBufferIdxLength = 0;
             sourceBufferIdx = 0;
             bStrParse = false;
-            // Primes ch so that the first GetToken sees a character. Line count and position are
-            // not reset here.
+            lineNum = 0;
+            // Primes ch so that the first GetToken sees a character.
             GetChar();
 
             return 1;
@@ -334,7 +334,7 @@ namespace CyneNia.FhxToXml2005
                 else if (ch == '\r') {
                     ; // remove eol  
                 }
-                else if (ch < (char) 31) {
+                else if (ch < (char) 32) {
                     token.AppendFormat("&#0{0};", (int)ch);
                 }
                 else {
@@ -380,7 +380,7 @@ namespace CyneNia.FhxToXml2005
                     else if (ch == '\r') {
                         ; // remove eol  
                     }
-                    else if (ch < (char) 31) {
+                    else if (ch < (char) 32) {
                         token.AppendFormat("&#0{0};", (int)ch);
                     }
                     else {
