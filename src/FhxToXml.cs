@@ -17,9 +17,9 @@ namespace CyneNia.FhxToXml2005
         [STAThread]
         static void Main(string[] args)
         {
-            Assembly a1 = Assembly.GetExecutingAssembly();
+            Assembly assembly = Assembly.GetExecutingAssembly();
             StringBuilder sb = new StringBuilder();
-            sb.AppendFormat("FhxToXml2005 V{0}", a1.GetName().Version.ToString());
+            sb.AppendFormat("FhxToXml2005 V{0}", assembly.GetName().Version.ToString());
 
             if (args.Length == 1 && args[0] == "-v")
             {
