@@ -65,7 +65,7 @@ namespace CyneNia.FhxToXml2005
                 }
             }
 
-            charTable[127] = CharType.EOF_CODE;
+            charTable[EOF_CHAR] = CharType.EOF_CODE;
             charTable[34]  = CharType.QUOTE;
             charTable[123] = CharType.LEFTBRACE;
             charTable[125] = CharType.RIGHTBRACE;
