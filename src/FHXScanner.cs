@@ -85,7 +85,7 @@ namespace CyneNia.FhxToXml2005
             char[] symArray = {'+', '-', '*', '/', '%', '^', '&', '|'};
             for (int i = 0; i < symArray.GetLength(0); i++)
             {
-                charTable[(int)symArray[i]] = CharType.SYMBOL;
+                charTable[symArray[i]] = CharType.SYMBOL;
             }
         }
         public int OpenFile(String fname)
@@ -230,7 +230,7 @@ namespace CyneNia.FhxToXml2005
         }
         private CharType CharCode(char ch)
         {
-            return charTable[(int)ch];
+            return charTable[ch];
         }
         private void GetIdentifier()
         {
@@ -334,7 +334,7 @@ namespace CyneNia.FhxToXml2005
                 else if (ch == '\r') {
                     ; // remove eol  
                 }
-                else if (ch < (char) 32) {
+                else if (ch < 32) {
                     token.AppendFormat("&#0{0};", (int)ch);
                 }
                 else {
@@ -380,7 +380,7 @@ namespace CyneNia.FhxToXml2005
                     else if (ch == '\r') {
                         ; // remove eol  
                     }
-                    else if (ch < (char) 32) {
+                    else if (ch < 32) {
                         token.AppendFormat("&#0{0};", (int)ch);
                     }
                     else {
