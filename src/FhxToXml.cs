@@ -117,8 +117,7 @@ namespace CyneNia.FhxToXml2005
             long       lineNum,
             long       linePos)
         {
-            StringBuilder sb = new StringBuilder("");
-            Int32         colCount = 1;
+            Int32 colCount = 1;
 
             sw.Write("<");
             sw.Write(itemType);
@@ -127,8 +126,7 @@ namespace CyneNia.FhxToXml2005
             while (scanner.GetTokenType() != FHXScanner.TokenType.STARTNODE &&
                    scanner.GetTokenType() != FHXScanner.TokenType.EOFILE)
             {
-                String attribute = keyAttribute(scanner, level);
-                sw.Write(attribute);
+                sw.Write(keyAttribute(scanner, level));
             }
             sw.WriteLine(">");
             scanner.GetToken();
